@@ -4,6 +4,14 @@ using System.Threading.Tasks;
 
 namespace StorePlugin
 {
+    public interface IStoreRepository
+    {
+        IEnumerable<StoreBase> GetStores();
+        void RegisterStore(StoreBase store);
+        Task RegisterStore(Type storeType);
+        Task RegisterStore<T>() where T : StoreBase, new();
+    }
+
     public interface IStoreFilterProvider
     {
         /// <summary>

@@ -14,6 +14,14 @@ namespace StorePlugin
         public bool HasPreviousPage => PageIndex > 0;
         public IEnumerable<T> Records { get; set; }
 
+        public PagedRecords(int totalCount, int pageIndex, int pageSize, IEnumerable<T> records)
+        {
+            TotalCount = totalCount;
+            PageIndex = pageIndex;
+            PageSize = pageSize;
+            Records = records;
+        }
+
         /// <summary>
         /// Used to create a paginated record, takes all records, and will split it dynamically into your pagination max size.
         /// </summary>

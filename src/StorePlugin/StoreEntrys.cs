@@ -41,6 +41,24 @@ namespace StorePlugin
         string PageUrl => string.Empty;
     }
 
+    public interface IStoreCategory
+    {
+        string Id { get; }
+        string Name { get; }
+        string Description { get; }
+        string Type { get; }
+        string IconUrl { get; }
+        string IconName { get; }
+        string IconSvg { get; }
+    }
+
+    public interface IStoreEntryType
+    {
+        string Id { get; }
+        string Name { get; }
+        string Description { get; }
+    }
+
     public class StoreCategory : IStoreCategory
     {
         public string Id { get; set; } = string.Empty;

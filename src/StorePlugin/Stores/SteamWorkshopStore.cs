@@ -480,6 +480,9 @@ namespace StorePlugin.Stores
                 }
             }
 
+            if (FindInstalledItem(entry.Id) is InstalledItem previous)
+                datastore.Delete(previous);
+
             datastore.Add(new InstalledItem
             {
                 EntryId = entry.Id,
