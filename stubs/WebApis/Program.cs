@@ -91,7 +91,7 @@ static async Task<string> ReadHead(Stream stream)
             string search = query["search_text"] ?? "";
             string sortKey = Number("query_type", 0) switch { 0 => "time_created", 1 => "score", 12 => "views", _ => "subscriptions" };
             JsonNode[] found = steamItems.Select(i => i!)
-                .Where(i => (string?)i["consumer_appid"]?.ToString() == query["appid"])
+                .Where(i => Text(i, "consumer_appid") == query["appid"])
                 .Where(i => Text(i, "title").Contains(search, StringComparison.OrdinalIgnoreCase)
                     || Text(i, "short_description").Contains(search, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(i => (double)(sortKey == "score" ? i["vote_data"]!["score"]! : i[sortKey]!))

@@ -60,7 +60,7 @@ namespace StorePlugin.Tests
             Assert.Equal(ApplicationState.Ready, host.App.State);
 
             ((Settings)host.Plugin.SettingStores.Single()).Stores.ShutdownAppBeforeInstall = true;
-            await host.Web.InstallEntry(Hangar, "Bob/LandGuard");
+            await host.Ended(await host.Web.InstallEntry(Hangar, "Bob/LandGuard"));
             Assert.Equal(ApplicationState.Stopped, host.App.State);
         }
 
