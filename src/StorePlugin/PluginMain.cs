@@ -37,7 +37,8 @@ namespace StorePlugin
             }
 
             await storeInstance.InitAsync();
-            stores.Add(storeType.Name, storeInstance);
+            lock (stores)
+                stores.Add(storeType.Name, storeInstance);
         }
 
         private readonly Dictionary<string, StoreBase> stores = [];
@@ -79,7 +80,11 @@ namespace StorePlugin
 
         public IEnumerable<StoreBase> GetStores() => stores.Values;
 
-        public void RegisterStore(StoreBase store) => stores.Add(store.Name, store);
+        public void RegisterStore(StoreBase store)
+        {
+            lock (stores)
+                stores.Add(store.Name, store);
+        }
 
         public async Task RegisterStore(Type storeType) => await InstantiateStore(storeType);
 

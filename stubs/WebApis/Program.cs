@@ -89,7 +89,7 @@ static async Task<string> ReadHead(Stream stream)
             if (!keyAccepted)
                 return Error(403);
             string search = query["search_text"] ?? "";
-            string sortKey = Number("query_type", 0) switch { 0 => "time_created", 1 => "score", 12 => "views", _ => "subscriptions" };
+            string sortKey = Number("query_type", 0) switch { 0 => "score", 1 => "time_created", 3 => "views", _ => "subscriptions" };
             JsonNode[] found = steamItems.Select(i => i!)
                 .Where(i => Text(i, "consumer_appid") == query["appid"])
                 .Where(i => Text(i, "title").Contains(search, StringComparison.OrdinalIgnoreCase)

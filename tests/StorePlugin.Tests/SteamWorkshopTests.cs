@@ -13,6 +13,7 @@ namespace StorePlugin.Tests
                 ((IEnumerable<IStoreCategory>)await host.Web.GetCategories(Steam)).Select(c => c.Id));
             Assert.Equal(["2001", "2003", "2002"], Ids(await host.Web.GetEntries(Steam, "__POPULAR__", filters: RimWorld)));
             Assert.Equal(["2002", "2003", "2001"], Ids(await host.Web.GetEntries(Steam, "__LATEST__")));
+            Assert.Equal(["2002", "2001", "2003"], Ids(await host.Web.GetEntries(Steam, "__TRENDING__")));
             Assert.Equal(["4001"], Ids(await host.Web.Search(Steam, "tools", filters: new() { ["Game"] = "Garry's Mod" })));
         }
 
@@ -37,7 +38,7 @@ namespace StorePlugin.Tests
             await host.Web.InstallEntry(Steam, "2002");
             await host.StopAsync();
 
-            Assert.True(File.Exists(host.Server("workshop_content", "2001", "Trees.xml")));
+            Assert.True(File.Exists(host.Server("workshop_content", "2001", "Defs", "Trees.xml")));
             Assert.Equal("nightEvents=false\n", File.ReadAllText(host.Server("workshop_content", "2002", "QuietNights.cfg")));
             var installed = (PagedRecords<IStoreEntry>)await host.Web.GetEntries(Steam, "__INSTALLED__");
             Assert.Equal(["2001", "2002"], Ids(installed));
@@ -45,20 +46,22 @@ namespace StorePlugin.Tests
         }
 
         [Fact]
-        public async Task DisablesEnablesAndDeletesAnItem()
+        public async Task DisablesEnablesAndDeletesAnItemKeepingItsFolders()
         {
             var host = await Start();
-            await host.Ended(await host.Web.InstallEntry(Steam, "2002", RimWorld));
-            string enabled = host.Server("workshop_content", "2002", "QuietNights.cfg");
+            await host.Ended(await host.Web.InstallEntry(Steam, "2001", RimWorld));
+            string enabled = host.Server("workshop_content", "2001", "Defs", "Trees.xml");
+            string disabled = host.Server("workshop_content.disabled", "2001", "Languages", "English", "Trees.xml");
 
-            await host.Web.SetEntryDisabled(Steam, "2002", true);
-            Assert.True(File.Exists(host.Server("workshop_content.disabled", "2002", "QuietNights.cfg")) && !File.Exists(enabled));
-            Assert.True(((IStoreEntry)await host.Web.GetEntry(Steam, "2002")).Disabled);
-            await host.Web.SetEntryDisabled(Steam, "2002", false);
-            Assert.True(File.Exists(enabled));
+            await host.Web.SetEntryDisabled(Steam, "2001", true);
+            Assert.True(File.Exists(disabled) && !File.Exists(enabled));
+            Assert.True(((IStoreEntry)await host.Web.GetEntry(Steam, "2001")).Disabled);
+            await host.Web.SetEntryDisabled(Steam, "2001", false);
+            Assert.Equal("<Defs><ThingDef>Oak</ThingDef></Defs>", File.ReadAllText(enabled));
 
-            Assert.True(((ActionResult)await host.Web.DeleteEntry(Steam, "2002")).Status);
-            Assert.False(File.Exists(enabled) || ((IStoreEntry)await host.Web.GetEntry(Steam, "2002")).IsInstalled);
+            await host.Web.SetEntryDisabled(Steam, "2001", true);
+            Assert.True(((ActionResult)await host.Web.DeleteEntry(Steam, "2001")).Status);
+            Assert.False(File.Exists(disabled) || ((IStoreEntry)await host.Web.GetEntry(Steam, "2001")).IsInstalled);
         }
 
         [Fact]

@@ -55,10 +55,10 @@ namespace StorePlugin.Stores
         private static readonly string[] SupportedFilterKeys = ["ApiKey", "Game"];
 
         // Steam QueryFiles query types (subset)
-        private const int QueryTypeLatest = 0;   // RankedByPublicationDate
-        private const int QueryTypeVote = 1;   // RankedByVote
-        private const int QueryTypeSubscriptions = 3;   // RankedByTotalUniqueSubscriptions
-        private const int QueryTypeTrend = 12;  // RankedByTrend (24h)
+        private const int QueryTypeLatest = 1;   // RankedByPublicationDate
+        private const int QueryTypeVote = 0;   // RankedByVote
+        private const int QueryTypeSubscriptions = 12;  // RankedByTotalUniqueSubscriptions
+        private const int QueryTypeTrend = 3;   // RankedByTrend (24h)
 
         // Meta category IDs that are not real Steam tags
         private const string PopularMetaCategory = "__POPULAR__";
@@ -512,12 +512,16 @@ namespace StorePlugin.Stores
                 return ActionResult.FailureReason($"Entry {id} is not installed.");
 
             string baseDir = Path.GetFullPath(App.BaseDirectory);
+            string enabledRoot = Path.Combine(App.BaseDirectory, WorkshopDir, id);
+            string disabledRoot = Path.Combine(App.BaseDirectory, DisabledWorkshopDir, id);
 
             foreach (string relativePath in installed.EntryInstalledFiles ?? [])
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
                 string absolutePath = Path.GetFullPath(Path.Combine(App.BaseDirectory, relativePath));
+                if (installed.Disabled)
+                    absolutePath = Path.GetFullPath(Path.Combine(disabledRoot, Path.GetRelativePath(enabledRoot, absolutePath)));
                 if (!absolutePath.StartsWith(baseDir, OperatingSystem.IsWindows()
                     ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                     return ActionResult.FailureReason($"File {relativePath} is outside the application directory.");
@@ -532,7 +536,7 @@ namespace StorePlugin.Stores
                 }
             }
 
-            TryDeleteEmptyDirectory(Path.Combine(App.BaseDirectory, WorkshopDir, id), baseDir);
+            TryDeleteEmptyDirectory(installed.Disabled ? disabledRoot : enabledRoot, baseDir);
 
             datastore.Delete(installed);
             return ActionResult.Success;
@@ -583,7 +587,8 @@ namespace StorePlugin.Stores
                     string source = relativePath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
                         ? Path.Combine(App.BaseDirectory, relativePath)
                         : Path.Combine(enabledRoot, relativePath);
-                    string destination = Path.Combine(disabledRoot, Path.GetFileName(source));
+                    string destination = Path.Combine(disabledRoot, Path.GetRelativePath(enabledRoot, source));
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                     if (File.Exists(source))
                         File.Move(source, destination, true);
                 }
@@ -595,8 +600,11 @@ namespace StorePlugin.Stores
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    string source = Path.Combine(disabledRoot, Path.GetFileName(relativePath));
-                    string destination = Path.Combine(enabledRoot, Path.GetFileName(source));
+                    string destination = relativePath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
+                        ? Path.Combine(App.BaseDirectory, relativePath)
+                        : Path.Combine(enabledRoot, relativePath);
+                    string source = Path.Combine(disabledRoot, Path.GetRelativePath(enabledRoot, destination));
+                    Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                     if (File.Exists(source))
                         File.Move(source, destination, true);
                 }
