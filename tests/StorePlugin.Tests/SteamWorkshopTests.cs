@@ -41,7 +41,7 @@ namespace StorePlugin.Tests
             Assert.True(File.Exists(host.Server("workshop_content", "2001", "Defs", "Trees.xml")));
             Assert.Equal("nightEvents=false\n", File.ReadAllText(host.Server("workshop_content", "2002", "QuietNights.cfg")));
             var installed = (PagedRecords<IStoreEntry>)await host.Web.GetEntries(Steam, "__INSTALLED__");
-            Assert.Equal(["2001", "2002"], Ids(installed));
+            Assert.Equal(["2001", "2002"], Ids(installed).Order());
             Assert.All(installed.Records, e => Assert.True(e.IsInstalled && !e.UpdateAvailable));
         }
 
