@@ -574,6 +574,10 @@ namespace StorePlugin.Stores
 
             string enabledRoot = Path.Combine(App.BaseDirectory, WorkshopDir, id);
             string disabledRoot = Path.Combine(App.BaseDirectory, DisabledWorkshopDir, id);
+            string EnabledPath(string relativePath) =>
+                relativePath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
+                    ? Path.Combine(App.BaseDirectory, relativePath)
+                    : Path.Combine(enabledRoot, relativePath);
 
             installed.Disabled = disabled;
 
@@ -584,9 +588,7 @@ namespace StorePlugin.Stores
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    string source = relativePath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
-                        ? Path.Combine(App.BaseDirectory, relativePath)
-                        : Path.Combine(enabledRoot, relativePath);
+                    string source = EnabledPath(relativePath);
                     string destination = Path.Combine(disabledRoot, Path.GetRelativePath(enabledRoot, source));
                     Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                     if (File.Exists(source))
@@ -600,9 +602,7 @@ namespace StorePlugin.Stores
                 {
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    string destination = relativePath.IndexOfAny([Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar]) >= 0
-                        ? Path.Combine(App.BaseDirectory, relativePath)
-                        : Path.Combine(enabledRoot, relativePath);
+                    string destination = EnabledPath(relativePath);
                     string source = Path.Combine(disabledRoot, Path.GetRelativePath(enabledRoot, destination));
                     Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
                     if (File.Exists(source))
